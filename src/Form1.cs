@@ -17,7 +17,7 @@ namespace HashHdsLoader
         private string fileconfig_url;
         private string utility_url;
         const int sleeptime = 5000;
-        string hashupdate_dir = "https://downloads.updates.example/files/hashupdate";
+        string hashupdate_dir = Properties.Settings.Default.HashUpdateDir;
         string HashavshevetCurrentVersion = "";
 
         public Form1()
@@ -137,7 +137,7 @@ namespace HashHdsLoader
                     DstLocalFullPathList.Add(null);
                 }
                 else
-                    DstLocalFullPathList.Add(Hash7Path + "\\" + x);
+                    DstLocalFullPathList.Add(Hash7Path + Path.DirectorySeparatorChar + x);
                 j++;
             }
             List<string> HdsFilesNotCopiedOnHashavshevet = new List<string>();
@@ -190,7 +190,7 @@ namespace HashHdsLoader
         {
             try
             {
-                string basePath = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + "\\";
+                string basePath = Path.GetFullPath(baseDir).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 string target = Path.GetFullPath(fullPath);
                 return target.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
             }
@@ -341,7 +341,7 @@ namespace HashHdsLoader
                 Hash7Path = rKey.GetValue("Project").ToString();
 
 
-                int last1Pos = Hash7Path.LastIndexOf("\\");
+                int last1Pos = Hash7Path.LastIndexOf(Path.DirectorySeparatorChar);
                 if (last1Pos != -1)
                 {
                     Hash7Path = Hash7Path.Substring(0, last1Pos);

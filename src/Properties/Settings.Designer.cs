@@ -12,5 +12,14 @@ namespace HashHdsLoader.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://downloads.updates.example/files/hashupdate")]
+        public string HashUpdateDir {
+            get {
+                return ((string)(this["HashUpdateDir"]));
+            }
+        }
     }
 }
