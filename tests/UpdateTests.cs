@@ -17,6 +17,8 @@ namespace HashHdsLoader.Tests
     {
         const string KeyName = @"SOFTWARE\WOW6432Node\WizSoft\Hashavsheva";
         const string Refused = "הגרסה המותקנת אינה מתאימה לעדכון הקבצים. הקבצים לא יותקנו.";
+        const string NotInstalled = "החיפוש אחר התיקיה שבה הותקנה התוכנה נכשל.";
+        const string Failed = "התקנת הקבצים נכשלה";
         readonly string run = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string server, install;
         readonly Process http;
@@ -67,14 +69,8 @@ namespace HashHdsLoader.Tests
             }
         }
 
-        void ListFiles(string names)
-        {
-            string list = Path.Combine(server, "Download.xml");
-            File.WriteAllText(list, File.ReadAllText(list).Replace("Invoice.hds; Receipt.hds", names));
-        }
-
-        // Starts the window and returns its message once it reads as expected, or after 30 seconds.
-        string Run(string expected)
+        // Starts the window and asserts the message that it shows within 30 seconds.
+        void ShowsMessage(string expected)
         {
             var shown = new ManualResetEventSlim();
             uiJobs.Add(() =>
@@ -88,14 +84,14 @@ namespace HashHdsLoader.Tests
             string text = null;
             for (DateTime until = DateTime.Now.AddSeconds(30); text != expected && DateTime.Now < until; Thread.Sleep(100))
                 text = (string)form.Invoke(new Func<string>(() => form.Controls["labelError"].Text));
-            return text;
+            Assert.Equal(expected, text);
         }
 
         [Fact]
         public void Copies_every_listed_file_into_the_install_folder()
         {
             Install("8.33.28 SP2.1 HE");
-            Assert.Equal("הקבצים הותקנו בהצלחה", Run("הקבצים הותקנו בהצלחה"));
+            ShowsMessage("הקבצים הותקנו בהצלחה");
             foreach (string name in new[] { "Invoice.hds", "Receipt.hds" })
                 Assert.Equal(File.ReadAllText(Path.Combine(server, name)), File.ReadAllText(Path.Combine(install, name)));
         }
@@ -107,14 +103,14 @@ namespace HashHdsLoader.Tests
         public void Refuses_an_installed_version_outside_the_range_or_of_another_language(string version)
         {
             Install(version);
-            Assert.Equal(Refused, Run(Refused));
+            ShowsMessage(Refused);
             Assert.Empty(Directory.GetFiles(install));
         }
 
         [Fact]
         public void Reports_a_missing_install()
         {
-            Assert.Equal("החיפוש אחר התיקיה שבה הותקנה התוכנה נכשל.", Run("החיפוש אחר התיקיה שבה הותקנה התוכנה נכשל."));
+            ShowsMessage(NotInstalled);
         }
 
         [Fact]
@@ -122,7 +118,7 @@ namespace HashHdsLoader.Tests
         {
             Install("8.33.28 SP2.1 HE");
             File.Delete(Path.Combine(server, "Download.xml"));
-            Assert.Equal("מידע על הגרסה לא התקבל", Run("מידע על הגרסה לא התקבל"));
+            ShowsMessage("מידע על הגרסה לא התקבל");
         }
 
         [Fact]
@@ -130,7 +126,7 @@ namespace HashHdsLoader.Tests
         {
             Install("8.33.28 SP2.1 HE");
             File.Delete(Path.Combine(server, "Receipt.hds"));
-            Assert.Equal("התקנת הקבצים נכשלה", Run("התקנת הקבצים נכשלה"));
+            ShowsMessage(Failed);
             Assert.Equal(new[] { Path.Combine(install, "Invoice.hds") }, Directory.GetFiles(install));
         }
 
@@ -138,8 +134,9 @@ namespace HashHdsLoader.Tests
         public void Copies_no_file_outside_the_install_folder()
         {
             Install("8.33.28 SP2.1 HE");
-            ListFiles("Invoice.hds; ../Receipt.hds");
-            Assert.Equal("התקנת הקבצים נכשלה", Run("התקנת הקבצים נכשלה"));
+            string list = Path.Combine(server, "Download.xml");
+            File.WriteAllText(list, File.ReadAllText(list).Replace("Receipt.hds", "../Receipt.hds"));
+            ShowsMessage(Failed);
             Assert.False(File.Exists(Path.Combine(run, "Receipt.hds")));
             Assert.True(File.Exists(Path.Combine(install, "Invoice.hds")));
         }
@@ -147,7 +144,7 @@ namespace HashHdsLoader.Tests
         [Fact]
         public void OK_closes_the_window()
         {
-            Run("החיפוש אחר התיקיה שבה הותקנה התוכנה נכשל.");
+            ShowsMessage(NotInstalled);
             form.Invoke(new Action(((Button)form.Controls["buttonClose"]).PerformClick));
             Assert.True(closed.Wait(10000));
         }
