@@ -248,6 +248,8 @@ namespace HashHdsLoader
             catch (Exception)
             {
                 downloaded_file_path = "";
+                if (File.Exists(downloaded_file_name))
+                    File.Delete(downloaded_file_name);
             }
             return downloaded_file_path;
         }
@@ -265,6 +267,8 @@ namespace HashHdsLoader
             process.Start();
 
             var result = await process.StandardOutput.ReadToEndAsync();
+            process.WaitForExit();
+            process.Dispose();
 
             try
             {
@@ -335,10 +339,9 @@ namespace HashHdsLoader
             try
             {
 
-                RegistryKey rKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default).
-                OpenSubKey(@"SOFTWARE\WOW6432Node\WizSoft\Hashavsheva");
-
-                Hash7Path = rKey.GetValue("Project").ToString();
+                using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
+                using (RegistryKey rKey = baseKey.OpenSubKey(@"SOFTWARE\WOW6432Node\WizSoft\Hashavsheva"))
+                    Hash7Path = rKey.GetValue("Project").ToString();
 
 
                 int last1Pos = Hash7Path.LastIndexOf(Path.DirectorySeparatorChar);
@@ -495,7 +498,8 @@ namespace HashHdsLoader
                 return 3;
             if (h1.Lang.ToUpper() != h2.Lang.ToUpper())
                 return 2;
-            int ver_cmp = h1.Version.ToLower().CompareTo(h2.Version.ToLower());
+            int ver_cmp = System.Version.TryParse(h1.Version, out System.Version v1) && System.Version.TryParse(h2.Version, out System.Version v2)
+                ? v1.CompareTo(v2) : h1.Version.ToLower().CompareTo(h2.Version.ToLower());
             if (ver_cmp != 0)
                 return ver_cmp;
             if (h1.sp_first < h2.sp_first)

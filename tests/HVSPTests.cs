@@ -31,6 +31,7 @@ namespace HashHdsLoader.Tests
         [InlineData("8.33.28 SP2 EN", "8.33.28 SP2 HE", 2)]
         [InlineData("8.33.27 SP9 HE", "8.33.28 HE", -1)]
         [InlineData("8.33.29 HE", "8.33.28 SP9 HE", 1)]
+        [InlineData("8.9.1 HE", "8.33.1 HE", -1)]
         [InlineData("8.33.28 SP1.9 HE", "8.33.28 SP2 HE", -1)]
         [InlineData("8.33.28 SP2.2 HE", "8.33.28 SP2.1 HE", 1)]
         [InlineData("8.33.28 SP2.1 he", "8.33.28 SP2.1 HE", 0)]
