@@ -39,10 +39,10 @@ namespace HashHdsLoader
             }
             //get version info
             //read remote config file
-            List<string> RemoutFielsNameList = new List<string>();
+            List<string> RemoteFilesNameList = new List<string>();
             string hashavshevet_version_min = "";
             string hashavshevet_version_max = "";
-            GetRemoteHdsNamesByConfig(fileconfig_url, ref hashavshevet_version_min, ref hashavshevet_version_max, ref RemoutFielsNameList);
+            GetRemoteHdsNamesByConfig(fileconfig_url, ref hashavshevet_version_min, ref hashavshevet_version_max, ref RemoteFilesNameList);
 
             if (string.IsNullOrEmpty(hashavshevet_version_min))
             {
@@ -110,13 +110,13 @@ namespace HashHdsLoader
                 return;
             }
             //download remote hds files
-            if (RemoutFielsNameList == null)
+            if (RemoteFilesNameList == null)
             {
                 this.CloseWithMessage("אין קבצים להורדה");
                 return;
             }
             List<string> ListTempFiles = new List<string>();
-            DownloadHdsToTempFile(RemoutFielsNameList, ref ListTempFiles);
+            DownloadHdsToTempFile(RemoteFilesNameList, ref ListTempFiles);
 
             List<string> HdsFilesNotExistOnTemp = new List<string>();
 
@@ -124,13 +124,13 @@ namespace HashHdsLoader
             {
                 if (ListTempFiles[i] == null)
                 {
-                    HdsFilesNotExistOnTemp.Add(RemoutFielsNameList[i]);
-                    RemoutFielsNameList[i] = null;
+                    HdsFilesNotExistOnTemp.Add(RemoteFilesNameList[i]);
+                    RemoteFilesNameList[i] = null;
                 }
             }
             int j = 0;
             List<string> DstLocalFullPathList = new List<string>();
-            foreach (string x in RemoutFielsNameList)
+            foreach (string x in RemoteFilesNameList)
             {
                 if (x == null)
                 {
@@ -148,17 +148,17 @@ namespace HashHdsLoader
                     continue;
                 if (!IsInsideFolder(Hash7Path, DstLocalFullPathList[i]))
                 {
-                    HdsFilesNotCopiedOnHashavshevet.Add(RemoutFielsNameList[i]);
+                    HdsFilesNotCopiedOnHashavshevet.Add(RemoteFilesNameList[i]);
                     continue;
                 }
                 try
                 {
                     File.Copy(ListTempFiles[i], DstLocalFullPathList[i], true);
-                    HdsFilesCopiedOnHashavshevet.Add(RemoutFielsNameList[i]);
+                    HdsFilesCopiedOnHashavshevet.Add(RemoteFilesNameList[i]);
                 }
                 catch (Exception)
                 {
-                    HdsFilesNotCopiedOnHashavshevet.Add(RemoutFielsNameList[i]);
+                    HdsFilesNotCopiedOnHashavshevet.Add(RemoteFilesNameList[i]);
                     continue;
                 }
             }
@@ -311,9 +311,9 @@ namespace HashHdsLoader
                             namelist = null;
                         else
                         {
-                            string[] str2 = names.Split(',', ' ', ';');
+                            string[] name_parts = names.Split(',', ' ', ';');
                             namelist = new List<string>();
-                            foreach (string one_name in str2)
+                            foreach (string one_name in name_parts)
                             {
                                 string x = one_name.Trim();
                                 if (x.Length > 0)
@@ -344,10 +344,10 @@ namespace HashHdsLoader
                     Hash7Path = rKey.GetValue("Project").ToString();
 
 
-                int last1Pos = Hash7Path.LastIndexOf(Path.DirectorySeparatorChar);
-                if (last1Pos != -1)
+                int lastSeparatorPos = Hash7Path.LastIndexOf(Path.DirectorySeparatorChar);
+                if (lastSeparatorPos != -1)
                 {
-                    Hash7Path = Hash7Path.Substring(0, last1Pos);
+                    Hash7Path = Hash7Path.Substring(0, lastSeparatorPos);
                 }
             }
             catch (Exception er)
