@@ -128,7 +128,6 @@ namespace HashHdsLoader
                     RemoteFilesNameList[i] = null;
                 }
             }
-            int j = 0;
             List<string> DstLocalFullPathList = new List<string>();
             foreach (string x in RemoteFilesNameList)
             {
@@ -138,7 +137,6 @@ namespace HashHdsLoader
                 }
                 else
                     DstLocalFullPathList.Add(Hash7Path + Path.DirectorySeparatorChar + x);
-                j++;
             }
             List<string> HdsFilesNotCopiedOnHashavshevet = new List<string>();
             List<string> HdsFilesCopiedOnHashavshevet = new List<string>();
@@ -232,7 +230,6 @@ namespace HashHdsLoader
             string downloaded_file_name = Path.GetTempFileName();
             string downloaded_file_name_change = Path.GetFileNameWithoutExtension(downloaded_file_name);
             string downloaded_dir_path = Path.GetDirectoryName(downloaded_file_name);
-            string destfilename_extention = Path.GetExtension(downloaded_file_name);
             string change_extention_file_name = Path.Combine(downloaded_dir_path, downloaded_file_name_change + ".exe");
 
             try
